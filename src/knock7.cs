@@ -124,10 +124,8 @@ namespace knock7
                         }
                         else
                         {
-                            {
-                                Console.WriteLine("Custom timeout should be in 100..1000 ms range.");
-                                continue;
-                            }
+                            Console.WriteLine("Custom timeout should be in 100..1000 ms range.");
+                            continue;
                         }
                     }
                     continue;
